@@ -48,13 +48,13 @@ public abstract partial class BaseSqlServerDapperUpdater
     Enqueue($"ALTER TABLE {schema}.{table} ADD CONSTRAINT {name} PRIMARY KEY ({columns});");
 
   protected void EnqueueDropPrimaryKey(string schema, string table, string name, bool checkIfExists) =>
-    Enqueue($"ALTER TABLE {schema}.{table} DROP CONSTRAINT {IfExists(checkIfExists)}{name};");
+    EnqueueDropConstraint(schema, table, name, checkIfExists);
 
   protected void EnqueueDropUniqueKey(string schema, string table, string name, bool checkIfExists) =>
-    EnqueueDropPrimaryKey(schema, table, name, checkIfExists);
+    EnqueueDropConstraint(schema, table, name, checkIfExists);
 
   protected void EnqueueDropForeignKey(string schema, string table, string name) =>
-    EnqueueDropPrimaryKey(schema, table, name, false);
+    EnqueueDropConstraint(schema, table, name, false);
 
   protected void EnqueueCreateUniqueIndex(string schema, string table, string name, string columns) =>
     Enqueue($"CREATE UNIQUE INDEX {name} ON {schema}.{table} ({columns});");
@@ -95,6 +95,9 @@ public abstract partial class BaseSqlServerDapperUpdater
             + $" @level1type = N'{level1Type}', @level1name = N'{level1Name}'"
             + (column is null ? ";" : $", @level2type = N'COLUMN', @level2name = N'{column}';"),
       new { description });
+
+  private void EnqueueDropConstraint(string schema, string table, string name, bool checkIfExists) =>
+    Enqueue($"ALTER TABLE {schema}.{table} DROP CONSTRAINT {IfExists(checkIfExists)}{name};");
 
   private static string IfExists(bool checkIfExists) => checkIfExists ? "IF EXISTS " : "";
 
