@@ -1,10 +1,9 @@
-using Lordaren.Core.Data;
-using Lordaren.InfraElevage.Process.Repositories;
-
-using Lordaren.InfraElevage.Process.Entities;
-
 using GallaTor.Data;
 using GallaTor.Domain.Authorization.StrongIds;
+
+using Lordaren.Core.Data;
+using Lordaren.InfraElevage.Process.Entities;
+using Lordaren.InfraElevage.Process.Repositories;
 
 using UpgradeInfraElevage;
 
