@@ -17,7 +17,7 @@ internal class Migrate0003To0004 : BaseSqlServerDapperUpdater
     /// order matters: each Maj_* step drops foreign keys that point at the table it re-keys, and a
     /// later step recreates them once both ends carry their new column names.
     /// </summary>
-    protected async override void FillSqlCommands()
+    protected async override Task FillSqlCommandsAsync(CancellationToken cancellationToken = default)
     {
         // One timestamp is shared by every audit column added in this upgrade, so all migrated
         // rows carry the same creation time.

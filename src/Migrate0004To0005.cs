@@ -27,10 +27,10 @@ class Migrate0004To0005(IServiceProvider serviceProvider) :
 
 #region Members
 	/// <summary>
-	/// Declared async void: everything after the first await runs as a continuation, so the caller
-	/// cannot wait for the enqueued commands or observe exceptions from them.
+	/// Returns a task that the caller awaits before it runs the enqueued commands, so an exception
+	/// raised here rolls the step back.
 	/// </summary>
-	protected override async void FillSqlCommands() {
+	protected override async Task FillSqlCommandsAsync(CancellationToken cancellationToken = default) {
 		_jobSchedulesRepository = ServiceProvider.GetRequiredService<IJobSchedulesRepository>();
 		_env                    = ServiceProvider.GetRequiredService<IHostEnvironment>();
 

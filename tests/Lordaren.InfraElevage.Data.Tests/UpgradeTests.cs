@@ -58,14 +58,17 @@ public class UpgradeTests
     Assert.Equal(committed, run.Versions[LordarenDatabases.InfraElevage]);
   }
 
-  [Fact]
-  public async Task ARefusedStatement_RollsItsStepBack_AndKeepsTheEarlierSteps()
+  [Theory]
+  // The legacy IdTable is written into the UPDATE as it is: here it makes a statement the parser refuses.
+  [InlineData("12)", "DELETE FROM dbo.T WHERE A=1;", "Line 1: Incorrect syntax near ')'")]
+  // A statement without WHERE fails while the step fills its queue.
+  [InlineData("6", "TRUNCATE TABLE dbo.T_LOTS;", "Index was outside the bounds of the array.")]
+  public async Task AFailure_RollsItsStepBack_AndKeepsTheEarlierSteps(string idTable, string sqlEffacement, string message)
   {
-    // The legacy IdTable is written into the UPDATE as it is: here it makes a statement the parser refuses.
     var run = await UpgradeRun.StartAsync(seed: server => server.Seed(LordarenDatabases.InfraElevage, "SELECT IdTable, SqlEffacement",
-      ExampleSeeds.Table(["IdTable", "SqlEffacement"], ["12)", "DELETE FROM dbo.T WHERE A=1;"])));
+      ExampleSeeds.Table(["IdTable", "SqlEffacement"], [idTable, sqlEffacement])));
 
-    Assert.StartsWith("Migrate0003To0004 on InfraElevage was rolled back: Line 1: Incorrect syntax near ')'", run.Error?.Message);
+    Assert.StartsWith("Migrate0003To0004 on InfraElevage was rolled back: " + message, run.Error?.Message);
     Assert.Equal("ROLLBACK", run.Transactions()[3][^1].Text);
     Assert.Equal([1, 2, 3], run.VersionsWritten());
     Assert.Equal(3, run.Versions[LordarenDatabases.InfraElevage]);
