@@ -22,6 +22,7 @@ public static class ExampleSeeds
       Table(["Id", "Nom", "Code"],
         [1, "GestIPG v5", "GESTIPG_V5"],
         [2, "Infocentre", "INFOCENTRE"]));
+    server.Seed(LordarenDatabases.EdeOld, "SELECT COUNT(*) FROM progs.AUTH_APPLICATION;", Table(["Count"], [2]));
     server.Seed(LordarenDatabases.EdeOld, "SELECT IdUser AS Id,",
       Table(["Id", "UserGuid", "IsAdministrator", "AccountType", "Active", "Login", "HashedPassword", "Domaine", "NomCourt", "Nom", "Prenom",
              "CdOrganisme", "AllowedOrganismes", "Courriel", "IdentifiantOctagri", "LastAuthRequest"],
@@ -29,6 +30,7 @@ public static class ExampleSeeds
          "jean.dupont@example.test", DBNull.Value, DBNull.Value],
         [19, Guid.NewGuid(), 0, "AD", true, "mmartin", DBNull.Value, "LORDAREN", "MMA", "Martin", "Marie", "CAIAE", "CAIAE",
          "marie.martin@example.test", DBNull.Value, DBNull.Value]));
+    server.Seed(LordarenDatabases.EdeOld, "SELECT COUNT(*) FROM progs.AUTH_USERS;", Table(["Count"], [2]));
     server.Seed(LordarenDatabases.InfraElevage, "SELECT Id, UserGuid FROM auth.USERS WHERE AccountType='AD';",
       Table(["Id", "UserGuid"], [1, FirstUserGuid], [19, SecondUserGuid]));
     server.Seed(LordarenDatabases.InfraElevage, "SELECT Id FROM auth.USERS WHERE Login='system';",
