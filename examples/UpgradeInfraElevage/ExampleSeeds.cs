@@ -18,19 +18,19 @@ public static class ExampleSeeds
 
   public static void Fill(StandInServer server)
   {
-    server.Seed(LordarenDatabases.EdeOld, "SELECT IdApplication AS Id, Nom, CodeApplication AS Code FROM progs.AUTH_APPLICATION;",
-      Table(["Id", "Nom", "Code"],
-        [1, "GestIPG v5", "GESTIPG_V5"],
-        [2, "Infocentre", "INFOCENTRE"]));
-    server.Seed(LordarenDatabases.EdeOld, "SELECT COUNT(*) FROM progs.AUTH_APPLICATION;", Table(["Count"], [2]));
-    server.Seed(LordarenDatabases.EdeOld, "SELECT IdUser AS Id,",
-      Table(["Id", "UserGuid", "IsAdministrator", "AccountType", "Active", "Login", "HashedPassword", "Domaine", "NomCourt", "Nom", "Prenom",
-             "CdOrganisme", "AllowedOrganismes", "Courriel", "IdentifiantOctagri", "LastAuthRequest"],
-        [1, Guid.NewGuid(), 0, "AD", true, "jdupont", DBNull.Value, "LORDAREN", "JDU", "Dupont", "Jean", "CAIAE", "CAIAE",
-         "jean.dupont@example.test", DBNull.Value, DBNull.Value],
-        [19, Guid.NewGuid(), 0, "AD", true, "mmartin", DBNull.Value, "LORDAREN", "MMA", "Martin", "Marie", "CAIAE", "CAIAE",
-         "marie.martin@example.test", DBNull.Value, DBNull.Value]));
-    server.Seed(LordarenDatabases.EdeOld, "SELECT COUNT(*) FROM progs.AUTH_USERS;", Table(["Count"], [2]));
+    var applications = Table(["Id", "Nom", "Code"],
+      [1, "GestIPG v5", "GESTIPG_V5"],
+      [2, "Infocentre", "INFOCENTRE"]);
+    server.Seed(LordarenDatabases.EdeOld, "SELECT IdApplication AS Id, Nom, CodeApplication AS Code FROM progs.AUTH_APPLICATION;", applications);
+    server.Seed(LordarenDatabases.EdeOld, "SELECT COUNT(*) FROM progs.AUTH_APPLICATION;", Table(["Count"], [applications.Rows.Count]));
+    var users = Table(["Id", "UserGuid", "IsAdministrator", "AccountType", "Active", "Login", "HashedPassword", "Domaine", "NomCourt", "Nom",
+                       "Prenom", "CdOrganisme", "AllowedOrganismes", "Courriel", "IdentifiantOctagri", "LastAuthRequest"],
+      [1, Guid.NewGuid(), 0, "AD", true, "jdupont", DBNull.Value, "LORDAREN", "JDU", "Dupont", "Jean", "CAIAE", "CAIAE",
+       "jean.dupont@example.test", DBNull.Value, DBNull.Value],
+      [19, Guid.NewGuid(), 0, "AD", true, "mmartin", DBNull.Value, "LORDAREN", "MMA", "Martin", "Marie", "CAIAE", "CAIAE",
+       "marie.martin@example.test", DBNull.Value, DBNull.Value]);
+    server.Seed(LordarenDatabases.EdeOld, "SELECT IdUser AS Id,", users);
+    server.Seed(LordarenDatabases.EdeOld, "SELECT COUNT(*) FROM progs.AUTH_USERS;", Table(["Count"], [users.Rows.Count]));
     server.Seed(LordarenDatabases.InfraElevage, "SELECT Id, UserGuid FROM auth.USERS WHERE AccountType='AD';",
       Table(["Id", "UserGuid"], [1, FirstUserGuid], [19, SecondUserGuid]));
     server.Seed(LordarenDatabases.InfraElevage, "SELECT Id FROM auth.USERS WHERE Login='system';",
