@@ -3,6 +3,7 @@ using GallaTor.Data.SqlServer;
 using GallaTor.Domain.Authorization.StrongIds;
 using Lordaren.Core.Data;
 using System.Data;
+using System.Text.RegularExpressions;
 
 namespace Lordaren.InfraElevage.Data.Migrations;
 
@@ -324,9 +325,9 @@ internal class Migrate0003To0004 : BaseSqlServerDapperUpdater
         // This SELECT runs now, against the pre-upgrade schema, so it still uses IdTable. The
         // UPDATEs it enqueues run after Maj_TABLES, so they use Id.
         DataTable dt = DB.GetDataTable("SELECT IdTable, SqlEffacement FROM majic.TABLES WHERE SqlEffacement IS NOT NULL;");
-        // With no stored statements, nothing is enqueued, including the rename and the description
-        // below.
-        if (dt == null || dt.Rows.Count == 0)
+        // Only a missing result stops here: with no stored statements, no row is rewritten, but the
+        // rename and the description below are still enqueued.
+        if (dt == null)
             return;
 
         // Remplacer les valeurs
@@ -335,10 +336,11 @@ internal class Migrate0003To0004 : BaseSqlServerDapperUpdater
             string id = dr["IdTable"].ToString()!;
             string val = dr["SqlEffacement"].ToString()!;
 
-            // The split is case-sensitive and keeps what follows the first WHERE. For example,
-            // "DELETE FROM x.T WHERE A=1;" yields " A=1;".
-            var tmp = val.Split("WHERE", StringSplitOptions.None);
-            string? str = tmp[1].Trim();
+            // The match ignores case and keeps all that follows the first WHERE, a subquery's own
+            // WHERE included. For example, "DELETE FROM x.T WHERE A=1;" yields " A=1;", and a
+            // statement without WHERE yields an empty condition.
+            var tmp = Regex.Match(val, @"\bWHERE\b(.*)", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            string? str = tmp.Groups[1].Value.Trim();
             // Semicolons are removed so the condition can be embedded in another statement. Single
             // quotes are doubled so the value stays a valid T-SQL literal, e.g. B='x' is written
             // as B=''x''.

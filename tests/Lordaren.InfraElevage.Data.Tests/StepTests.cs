@@ -87,14 +87,21 @@ public class StepTests
     Assert.True(step.FindIndex(e => e.Parameters.Values.SequenceEqual(["majic.TABLES.SqlEffacement", "CondEffacement"])) > cut);
   }
 
-  [Fact]
-  public async Task Step3To4_WithNoDeletionStatement_DoesNotRenameTheColumn()
+  [Theory]
+  [InlineData(null, null)]
+  [InlineData("delete from dbo.T where A=1;", "A=1")]
+  [InlineData("DELETE FROM dbo.T WHERE A IN (SELECT A FROM dbo.U WHERE B=2);", "A IN (SELECT A FROM dbo.U WHERE B=2)")]
+  [InlineData("TRUNCATE TABLE dbo.T;", "")]
+  public async Task Step3To4_KeepsAllAfterTheFirstWhere_AndRenamesTheColumnEvenWithNoStatement(string? statement, string? condition)
   {
-    var run = await UpgradeRun.StartAsync(["--DbVersions:Elevage=13"], server =>
-      server.Seed(LordarenDatabases.InfraElevage, "SELECT IdTable, SqlEffacement", ExampleSeeds.Table(["IdTable", "SqlEffacement"])));
+    var run = await UpgradeRun.StartAsync(seed: server => server.Seed(LordarenDatabases.InfraElevage, "SELECT IdTable, SqlEffacement",
+      statement is null ? ExampleSeeds.Table(["IdTable", "SqlEffacement"]) : ExampleSeeds.Table(["IdTable", "SqlEffacement"], [6, statement])));
 
     Assert.Null(run.Error);
-    Assert.DoesNotContain(run.Transactions()[3], e => e.Parameters.Values.Contains("CondEffacement"));
+    var texts = run.Step(3);
+    Assert.Equal(condition is null ? [] : [$"UPDATE majic.TABLES SET SqlEffacement='{condition}' WHERE Id=6;"],
+      texts.Where(t => t.StartsWith("UPDATE majic.TABLES SET SqlEffacement")));
+    Assert.Contains(run.Transactions()[3], e => e.Parameters.Values.SequenceEqual(["majic.TABLES.SqlEffacement", "CondEffacement"]));
   }
 
   [Theory]

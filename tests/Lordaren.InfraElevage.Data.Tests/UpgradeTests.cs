@@ -60,13 +60,14 @@ public class UpgradeTests
 
   [Theory]
   // The legacy IdTable is written into the UPDATE as it is: here it makes a statement the parser refuses.
-  [InlineData("12)", "DELETE FROM dbo.T WHERE A=1;", "Line 1: Incorrect syntax near ')'")]
-  // A statement without WHERE fails while the step fills its queue.
-  [InlineData("6", "TRUNCATE TABLE dbo.T_LOTS;", "Index was outside the bounds of the array.")]
-  public async Task AFailure_RollsItsStepBack_AndKeepsTheEarlierSteps(string idTable, string sqlEffacement, string message)
+  [InlineData("SELECT IdTable, SqlEffacement", new[] { "IdTable", "SqlEffacement" }, new object[] { "12)", "DELETE FROM dbo.T WHERE A=1;" },
+    "Line 1: Incorrect syntax near ')'")]
+  // A 'system' Id too large for the int the step reads fails while the step fills its queue.
+  [InlineData("SELECT Id FROM auth.USERS WHERE Login='system'", new[] { "Id" }, new object[] { 3000000000L },
+    "Value was either too large or too small for an Int32.")]
+  public async Task AFailure_RollsItsStepBack_AndKeepsTheEarlierSteps(string read, string[] columns, object[] row, string message)
   {
-    var run = await UpgradeRun.StartAsync(seed: server => server.Seed(LordarenDatabases.InfraElevage, "SELECT IdTable, SqlEffacement",
-      ExampleSeeds.Table(["IdTable", "SqlEffacement"], [idTable, sqlEffacement])));
+    var run = await UpgradeRun.StartAsync(seed: server => server.Seed(LordarenDatabases.InfraElevage, read, ExampleSeeds.Table(columns, row)));
 
     Assert.StartsWith("Migrate0003To0004 on InfraElevage was rolled back: " + message, run.Error?.Message);
     Assert.Equal("ROLLBACK", run.Transactions()[3][^1].Text);
