@@ -255,18 +255,19 @@ class Migrate0004To0005(IServiceProvider serviceProvider) :
 		// Joindre la transaction externe au repository
 		_jobSchedulesRepository.JoinExternalTransaction(db);
 
-		// Exécution synchrone de l'insertion
-		var booleanResult = Task.Run(async () => {
-			// Task.Run avoids blocking on a captured synchronization context while waiting for the
-			// async insert.
-			var success = await _jobSchedulesRepository.InsertAsync(schedule, _systemUser);
-			return success;
-		}).GetAwaiter().GetResult();
+		try {
+			// Exécution synchrone de l'insertion
+			var booleanResult = Task.Run(async () => {
+				// Task.Run avoids blocking on a captured synchronization context while waiting for the
+				// async insert.
+				var success = await _jobSchedulesRepository.InsertAsync(schedule, _systemUser);
+				return success;
+			}).GetAwaiter().GetResult();
 
-		// Détacher la transaction externe
-		_jobSchedulesRepository.DetachExternalTransaction();
-		// Detach happens only when InsertAsync does not throw; an exception leaves the repository
-		// attached to the transaction.
-		return booleanResult;
+			return booleanResult;
+		} finally {
+			// Détacher la transaction externe
+			_jobSchedulesRepository.DetachExternalTransaction();
+		}
 	}
 }
