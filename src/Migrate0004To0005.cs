@@ -18,7 +18,7 @@ namespace Lordaren.InfraElevage.Data.Migrations;
 class Migrate0004To0005(IServiceProvider serviceProvider) :
 	BaseSqlServerDapperUpdater(LordarenDatabases.InfraElevage, serviceProvider) {
 	/// <summary>
-	/// Resolved in FillSqlCommands and used later in ExecuteCodeBeforeCommit, so FillSqlCommands
+	/// Resolved in FillSqlCommandsAsync and used later in ExecuteCodeBeforeCommit, so FillSqlCommandsAsync
 	/// must run first.
 	/// </summary>
 	private IJobSchedulesRepository _jobSchedulesRepository;
