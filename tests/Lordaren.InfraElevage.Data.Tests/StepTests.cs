@@ -95,12 +95,11 @@ public class StepTests
   public async Task Step3To4_KeepsAllAfterTheFirstWhere_AndRenamesTheColumnEvenWithNoStatement(string? statement, string? condition)
   {
     var run = await UpgradeRun.StartAsync(seed: server => server.Seed(LordarenDatabases.InfraElevage, "SELECT IdTable, SqlEffacement",
-      statement is null ? ExampleSeeds.Table(["IdTable", "SqlEffacement"]) : ExampleSeeds.Table(["IdTable", "SqlEffacement"], [6, statement])));
+      ExampleSeeds.Table(["IdTable", "SqlEffacement"], statement is null ? [] : [[6, statement]])));
 
     Assert.Null(run.Error);
-    var texts = run.Step(3);
     Assert.Equal(condition is null ? [] : [$"UPDATE majic.TABLES SET SqlEffacement='{condition}' WHERE Id=6;"],
-      texts.Where(t => t.StartsWith("UPDATE majic.TABLES SET SqlEffacement")));
+      run.Step(3).Where(t => t.StartsWith("UPDATE majic.TABLES SET SqlEffacement")));
     Assert.Contains(run.Transactions()[3], e => e.Parameters.Values.SequenceEqual(["majic.TABLES.SqlEffacement", "CondEffacement"]));
   }
 
