@@ -36,10 +36,10 @@ namespace Lordaren.InfraElevage.Data.Migrations
 
         private void Create_Remotes()
         {
-            var elevage_DB_Name = DBStore.DatabaseName(LordarenDatabases.Elevage);
+            var elevageDbName = DBStore.DatabaseName(LordarenDatabases.Elevage);
             // The database name is resolved at run time, so the synonym follows whatever name the
             // Elevage database has in each environment.
-            EnqueueCreateSynonym("remote", elevage_DB_Name, "ref", "ORGANISME");
+            EnqueueCreateSynonym("remote", elevageDbName, "ref", "ORGANISME");
         }
 
         private void Create_Views()

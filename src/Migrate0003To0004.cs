@@ -339,16 +339,16 @@ internal class Migrate0003To0004 : BaseSqlServerDapperUpdater
             // The match ignores case and keeps all that follows the first WHERE, a subquery's own
             // WHERE included. For example, "DELETE FROM x.T WHERE A=1;" yields " A=1;", and a
             // statement without WHERE yields an empty condition.
-            var tmp = Regex.Match(val, @"\bWHERE\b(.*)", RegexOptions.IgnoreCase | RegexOptions.Singleline);
-            string? str = tmp.Groups[1].Value.Trim();
+            var match = Regex.Match(val, @"\bWHERE\b(.*)", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            string condition = match.Groups[1].Value.Trim();
             // Semicolons are removed so the condition can be embedded in another statement. Single
             // quotes are doubled so the value stays a valid T-SQL literal, e.g. B='x' is written
             // as B=''x''.
-            str = str.Replace(";", string.Empty).Replace("'", "''");
+            condition = condition.Replace(";", string.Empty).Replace("'", "''");
 
             // Enqueued before the rename, so the column is still called SqlEffacement when this
             // runs.
-            Enqueue($"UPDATE majic.TABLES SET SqlEffacement='{str}' WHERE Id={id};");
+            Enqueue($"UPDATE majic.TABLES SET SqlEffacement='{condition}' WHERE Id={id};");
         }
 
         // Must follow the per-row updates above, which still target the old column name.

@@ -49,7 +49,7 @@ class Migrate0004To0005(IServiceProvider serviceProvider) :
 		// The table must exist before the view's dependencies and the default schedule inserts
 		// run.
 		Create_JOB_SCHEDULES(_systemUser, dt);
-		Create_V_JOB_TYPE_INFO();
+		Create_V_JOB_TYPES_INFO();
 
 		// Ajout de la nouvelle application
 		Enqueue("INSERT INTO auth.APPLICATIONS (Nom, Code) VALUES('JobScheduler', 'JSCHEDULER');");
@@ -126,7 +126,7 @@ class Migrate0004To0005(IServiceProvider serviceProvider) :
 		// Insertion des schedules par défaut de manière synchrone
 		foreach (var schedule in listSchedules) {
 			// Each insert joins the open transaction, so a failure rolls back the whole upgrade.
-			bool inserted = InsertScheduleSynchronusly(db, schedule);
+			bool inserted = InsertScheduleSynchronously(db, schedule);
 			if (! inserted) {
 				return false;
 			}
@@ -206,7 +206,7 @@ class Migrate0004To0005(IServiceProvider serviceProvider) :
 	/// SCHEMABINDING requires two-part names such as process.JOBS and blocks changes to the
 	/// referenced columns while the view exists.
 	/// </summary>
-	private void Create_V_JOB_TYPE_INFO() {
+	private void Create_V_JOB_TYPES_INFO() {
 		EnqueueWithInfo(@"CREATE VIEW process.V_JOB_TYPES_INFO" + Environment.NewLine + @"WITH SCHEMABINDING" + Environment.NewLine +
 		                @"AS" + Environment.NewLine +
 		                "\tSELECT jt.Id," + Environment.NewLine +
@@ -251,7 +251,7 @@ class Migrate0004To0005(IServiceProvider serviceProvider) :
 	/// <param name="db">Instance de connexion à la base de données</param>
 	/// <param name="schedule">Schedule à insérer</param>
 	/// <returns>True si l'insertion a réussi</returns>
-	private bool InsertScheduleSynchronusly(DapperDBWorker db, JobSchedule schedule) {
+	private bool InsertScheduleSynchronously(DapperDBWorker db, JobSchedule schedule) {
 		// Joindre la transaction externe au repository
 		_jobSchedulesRepository.JoinExternalTransaction(db);
 
