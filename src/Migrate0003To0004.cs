@@ -24,8 +24,7 @@ internal class Migrate0003To0004 : BaseSqlServerDapperUpdater
         // rows carry the same creation time.
         DateTime dt = DateTime.Now;
         // Existing rows are attributed to the 'system' login in the new user-tracking columns.
-        int idInt = await DB.ExecuteScalarAsync<int>("SELECT Id FROM auth.USERS WHERE Login='system';");
-        UserId systemUser = new UserId(idInt);
+        UserId systemUser = new UserId(await DB.ExecuteScalarAsync<int>("SELECT Id FROM auth.USERS WHERE Login='system';"));
 
         Maj_PROGRAMMES(systemUser, dt);
         Maj_ELEMENTS(systemUser, dt);

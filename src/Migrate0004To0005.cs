@@ -40,11 +40,9 @@ class Migrate0004To0005(IServiceProvider serviceProvider) :
 		/*
 		 * Obtention du Id du user système.
 		 */
-		int u = await DB.ExecuteScalarAsync<int>("SELECT Id FROM auth.USERS WHERE Login='system';");
-
 		// ExecuteScalarAsync<int> gives 0 when no 'system' login exists, so the tracking columns
 		// and inserts would then carry user 0.
-		_systemUser = new UserId(u);
+		_systemUser = new UserId(await DB.ExecuteScalarAsync<int>("SELECT Id FROM auth.USERS WHERE Login='system';"));
 
 		// The table must exist before the view's dependencies and the default schedule inserts
 		// run.
@@ -80,9 +78,9 @@ class Migrate0004To0005(IServiceProvider serviceProvider) :
 			mail   = "jobs@office.example";
 			active = false;
 		}
-		// Non-short-circuit '&' evaluates both sides; any environment that is neither a "Test" one
-		// nor "Development" gets Information logging and disabled schedules, e.g. "Production".
-		if ((!_env.EnvironmentName.Contains("Test")) & (_env.EnvironmentName != "Development")) {
+		// Any environment that is neither a "Test" one nor "Development" gets Information logging
+		// and disabled schedules, e.g. "Production".
+		if ((!_env.EnvironmentName.Contains("Test")) && (_env.EnvironmentName != "Development")) {
 			logLevel = LogLevel.Information;
 			active   = false;
 		}
@@ -199,7 +197,7 @@ class Migrate0004To0005(IServiceProvider serviceProvider) :
 		EnqueueRebuildTable("process", "JOB_SCHEDULES");
 		// Création de la clé étrangère (JOB_SCHEDULES_fk)
 		EnqueueCreateForeignKey("process", "JOB_SCHEDULES", "JOB_SCHEDULES_fk", "JobTypeId",
-			"process", "JOB_TYPES", "Id", GallaTor.Data.ForeignKeyAction.Cascade, GallaTor.Data.ForeignKeyAction.Cascade);
+			"process", "JOB_TYPES", "Id", ForeignKeyAction.Cascade, ForeignKeyAction.Cascade);
 	}
 
 	/// <summary>
@@ -257,14 +255,11 @@ class Migrate0004To0005(IServiceProvider serviceProvider) :
 
 		try {
 			// Exécution synchrone de l'insertion
-			var booleanResult = Task.Run(async () => {
+			return Task.Run(async () => {
 				// Task.Run avoids blocking on a captured synchronization context while waiting for the
 				// async insert.
-				var success = await _jobSchedulesRepository.InsertAsync(schedule, _systemUser);
-				return success;
+				return await _jobSchedulesRepository.InsertAsync(schedule, _systemUser);
 			}).GetAwaiter().GetResult();
-
-			return booleanResult;
 		} finally {
 			// Détacher la transaction externe
 			_jobSchedulesRepository.DetachExternalTransaction();

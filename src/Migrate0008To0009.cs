@@ -71,7 +71,7 @@ class Migrate0008To0009(IServiceProvider serviceProvider) :
 		EnqueueAddRowVersion("maj", "APPVERSIONS");
 		// Création de la clé étrangère (APPVERSIONS_fk)
 		EnqueueCreateForeignKey("maj", "APPVERSIONS", "APPVERSIONS_fk", "ApplicationId", 
-			"auth", "APPLICATIONS", "Id", GallaTor.Data.ForeignKeyAction.NoAction, GallaTor.Data.ForeignKeyAction.NoAction);
+			"auth", "APPLICATIONS", "Id", ForeignKeyAction.NoAction, ForeignKeyAction.NoAction);
 	}
 
 	/// <summary>
@@ -116,6 +116,6 @@ class Migrate0008To0009(IServiceProvider serviceProvider) :
 		EnqueueAddRowVersion("maj", "APPFILES");
 		// Création de la clé étrangère (APPFILES_fk)
 		EnqueueCreateForeignKey("maj", "APPFILES", "APPFILES_fk", "AppVersionId", 
-			"maj", "APPVERSIONS", "Id", GallaTor.Data.ForeignKeyAction.NoAction, GallaTor.Data.ForeignKeyAction.Cascade);
+			"maj", "APPVERSIONS", "Id", ForeignKeyAction.NoAction, ForeignKeyAction.Cascade);
 	}
 }
