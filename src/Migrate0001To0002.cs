@@ -16,7 +16,7 @@ namespace Lordaren.InfraElevage.Data.Migrations
     internal class Migrate0001To0002 : BaseSqlServerDapperUpdater
     {
         /// <summary>
-        /// Initializes a new instance of the <see cref="Migrate0001To0002">class.</see> class.
+        /// Initializes a new instance of the <see cref="Migrate0001To0002"/> class.
         /// </summary>
         /// <param name="serviceProvider">Service provider.</param>
         public Migrate0001To0002(IServiceProvider serviceProvider) : base(LordarenDatabases.InfraElevage, serviceProvider)
@@ -28,8 +28,8 @@ namespace Lordaren.InfraElevage.Data.Migrations
         /// </summary>
         protected override void FillSqlCommands()
         {
-            // Runs before any schema or table step, so directory accounts get their hashed
-            // password even when a later copy from the legacy database fails.
+            // Runs before any schema or table step. The hashes are written in the same transaction
+            // as the copies below, so a failed copy rolls them back too.
             HashPassword_AD_USERS();
 
             // The majic schema must exist before any of the tables below are created in it.

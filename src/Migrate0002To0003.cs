@@ -11,7 +11,7 @@ namespace Lordaren.InfraElevage.Data.Migrations
     internal class Migrate0002To0003 : BaseSqlServerDapperUpdater
     {
         /// <summary>
-        /// Initializes a new instance of the <see cref="Migrate0002To0003">class.</see> class.
+        /// Initializes a new instance of the <see cref="Migrate0002To0003"/> class.
         /// </summary>
         /// <param name="serviceProvider">Service provider.</param>
         public Migrate0002To0003(IServiceProvider serviceProvider) : base(LordarenDatabases.InfraElevage, serviceProvider)

@@ -123,7 +123,7 @@ class Migrate0004To0005(IServiceProvider serviceProvider) :
 
 		// Insertion des schedules par défaut de manière synchrone
 		foreach (var schedule in listSchedules) {
-			// Each insert joins the open transaction, so a failure rolls back the whole upgrade.
+			// Each insert joins the open transaction, so a failure rolls back this whole step.
 			bool inserted = InsertScheduleSynchronously(db, schedule);
 			if (! inserted) {
 				return false;

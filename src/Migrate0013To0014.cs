@@ -81,9 +81,8 @@ internal sealed class Migrate0013To0014 : BaseSqlServerDapperUpdater
         this.EnqueueAddUserTrackingColumns("maj", "APPFILES");
         this.EnqueueAddRowVersion("maj", "APPFILES");
 
-        // Per the stated design, Cascade removes a version's file rows when that version is
-        // deleted. NoAction on the other side blocks changing a version Id that files still
-        // reference.
+        // Cascade removes a version's file rows when that version is deleted. NoAction on the
+        // other side blocks changing a version Id that files still reference.
         this.EnqueueCreateForeignKey("maj", "APPFILES", "APPFILES_fk", "AppVersionId", "maj", "APPVERSIONS", "Id", ForeignKeyAction.NoAction, ForeignKeyAction.Cascade);
     }
 

@@ -15,8 +15,8 @@ public class InfraElevageDataUpgrader: BaseSqlServerDapperUpgrader<SqlServerDapp
 
   public override System.Reflection.Assembly DefineRunningAssembly()
   {
-    // Returns the assembly of this upgrader; the Migrate0000To0001 migration in this namespace is
-    // declared in that same assembly.
+    // Returns the assembly of this upgrader; the steps Migrate0000To0001 onwards, in the
+    // Migrations namespace, are declared in that same assembly.
     return typeof(InfraElevageDataUpgrader).Assembly;
   }
 }
